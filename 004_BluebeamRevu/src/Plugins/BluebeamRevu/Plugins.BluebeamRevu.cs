@@ -90,10 +90,10 @@ namespace Plugins.BluebeamRevu
             // In Bluebeam Revu, the processes are named differently and the window title as well
             //Revu:  [wheel] [spinningwheel] Bluebeam Revu x64 2021 - Test3.pdf(*)(Modified)
             //Bluebeam Vu.exe :  [wheel] Bluebeam Vu x64 2021: PV_194020-RE.pdf(*)(Modified)
-            var app_exe_filename1 = GetMatchWithFilter(@"(?<=Bluebeam Revu x64 \d{4} - ).+");
+            var app_exe_filename1 = GetMatchWithFilter(@"(?<=Bluebeam Revu x64 \d{4} - )(.+)");
             if (app_exe_filename1 is null)
             {
-                app_exe_filename1 = GetMatchWithFilter(@"(?<=Bluebeam Vu x64 \d{4}: ).+");
+                app_exe_filename1 = GetMatchWithFilter(@"(?<=Bluebeam Vu x64 \d{4}: )(.+)");
             }
             return app_exe_filename1;
 
@@ -110,9 +110,8 @@ namespace Plugins.BluebeamRevu
                     return null;
                 }
 
-                // The patterns use a lookbehind and no capture group, so Groups holds only the
-                // whole match and Skip(1) yields nothing; this returns null even when the title
-                // matches.
+                // The name is the patterns' one capture group, after the lookbehind; Skip(1)
+                // passes over the whole match.
                 if (!match.Success && match.Groups.Count < 2)
                     return null;
 

@@ -1,0 +1,44 @@
+// The start: does the host's part and no more. Loads every part built beside it, then reads typed commands.
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+using var host = PluginHost.Load(AppContext.BaseDirectory);
+Console.WriteLine("ready; commands: types, document <process name> <window title> [process id] [product major version], quit");
+string line;
+while ((line = Console.ReadLine()) != null && line != "quit")
+{
+    var words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+    if (words.Length == 0) continue;
+    try
+    {
+        switch (words[0])
+        {
+            case "types":
+                foreach (var retreiver in host.DocumentRetreivers)
+                    Console.WriteLine($"document retriever: {retreiver.GetType().FullName}");
+                break;
+            case "document":
+                var document = host.GetDocument(new ApplicationInfo
+                {
+                    ProcessName = words[1],
+                    WindowTitle = words[2],
+                    ProcessId = words.Length > 3 ? int.Parse(words[3]) : null,
+                    ProductMajorPart = words.Length > 4 ? int.Parse(words[4]) : null
+                });
+                Console.WriteLine(document == null
+                    ? "no document"
+                    : $"DocumentName: {document.DocumentName}\nDocumentGroupName: {document.DocumentGroupName}\nDocumentType: {document.DocumentType}\nTitle: {document.Title}");
+                break;
+            default:
+                Console.WriteLine($"unknown command: {words[0]}");
+                break;
+        }
+    }
+    catch (Exception e)
+    {
+        Console.WriteLine($"error: {e.Message}");
+    }
+}
