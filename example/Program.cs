@@ -6,7 +6,7 @@ using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 using var host = PluginHost.Load(AppContext.BaseDirectory);
-Console.WriteLine("ready; commands: types, document <process name> <window title> [process id] [product major version], quit");
+Console.WriteLine("ready; commands: types, document <process name> <window title> [process id] [product major version], set <setting> <value>, quit");
 string line;
 while ((line = Console.ReadLine()) != null && line != "quit")
 {
@@ -31,6 +31,10 @@ while ((line = Console.ReadLine()) != null && line != "quit")
                 Console.WriteLine(document == null
                     ? "no document"
                     : $"DocumentName: {document.DocumentName}\nDocumentGroupName: {document.DocumentGroupName}\nDocumentType: {document.DocumentType}\nTitle: {document.Title}");
+                break;
+            case "set":
+                host.Settings.Set(words[1], words[2]);
+                Console.WriteLine($"{words[1]} = {words[2]}");
                 break;
             default:
                 Console.WriteLine($"unknown command: {words[0]}");

@@ -9,6 +9,7 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public int? ProcessId { get; set; }
         public string WindowTitle { get; set; }
         public int? ProductMajorPart { get; set; }
+        public IntPtr WindowHandle { get; set; }
     }
 
     public class DocumentInfo

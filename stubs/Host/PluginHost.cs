@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -24,6 +25,7 @@ namespace ManicTime
 
         public IServiceProvider Services => _services;
         public IReadOnlyList<object> Plugins { get; }
+        public GlobalAppSettings Settings { get; } = new GlobalAppSettings();
 
         /// <summary>The host's data folder, under LocalApplicationData.</summary>
         public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PluginHost");
@@ -32,6 +34,7 @@ namespace ManicTime
         {
             var contexts = assemblies.ToDictionary(a => a, a => new PluginContext(a));
             var services = new ServiceCollection();
+            services.AddSingleton(Settings);
             foreach (var type in assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var withContext = type.GetConstructor(new[] { typeof(PluginContext) });
