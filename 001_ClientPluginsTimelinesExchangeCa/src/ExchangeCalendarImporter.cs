@@ -170,6 +170,9 @@ public static class ExchangeCalendarImporter
                 if (from.GetShiftedTime(dayStartShift) != item.Start.ToLocalTime())
                     continue;
             }
+            // Timed events wholly outside the view are skipped, as on the token path.
+            else if (item.Start.ToLocalTime() > to || item.End.ToLocalTime() < from)
+                continue;
 
             var activity = getNewActivity();
 
@@ -179,8 +182,7 @@ public static class ExchangeCalendarImporter
 
             if (!item.IsAllDayEvent)
             {
-                // Clipped to the raw from and to; unlike the token path, timed events outside the
-                // view are not skipped here.
+                // Clipped to the raw from and to.
                 activity.StartTime = from > item.Start.ToLocalTime() ? from : item.Start.ToLocalTime();
                 activity.EndTime = to < item.End.ToLocalTime() ? to : item.End.ToLocalTime();
             }

@@ -22,7 +22,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
         /// <param name="to">To.</param>
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            var endpoint = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            var endpoint = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
 
             // Transport security with the Basic credential type sends the username and password in
             // an HTTP header over TLS.
