@@ -37,8 +37,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // The "s" format writes sortable local times without a zone offset, for example
             // 2023-05-01T08:00:00, so the DateTime values are sent without any conversion.
-            var uri = "https://graph.microsoft.com/v1.0/me/calendarview" + "?$orderby=start/dateTime"
-                     + "&$select=subject,start,isAllDay,end,id,showAs" + $"&startDateTime={from:s}&endDateTime={to:s}";
+            var uri = (Environment.GetEnvironmentVariable("EXCHANGE_GRAPH_URL") ?? "https://graph.microsoft.com/v1.0/") + "me/calendarview" + "?$orderby=start/dateTime"
+                     + "&$select=subject,start,isAllDay,end,id,showAs,location,categories" + $"&startDateTime={from:s}&endDateTime={to:s}";
 
             var json = await SendAsync(uri, timeline).ConfigureAwait(false);
             var value = JToken.Parse(json)["value"];
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public async Task<Office365TimeZoneSetting> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {
-            var uri = "https://graph.microsoft.com/v1.0/me/mailboxsettings?$select=timeZone";
+            var uri = (Environment.GetEnvironmentVariable("EXCHANGE_GRAPH_URL") ?? "https://graph.microsoft.com/v1.0/") + "me/mailboxSettings/timeZone";
             var json = await SendAsync(uri, timeline).ConfigureAwait(false);
             return new Office365TimeZoneSetting(JsonConvert
                                                          .DeserializeObject<Office365TimeZoneSettingDto>(json,
