@@ -29,7 +29,8 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
     {
         None,
         EveryMinute,
-        TitleAndProcess
+        TitleAndProcess,
+        CacheWindowMatch
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -2,7 +2,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Finkit.ManicTime.Shared.Helpers
+namespace Finkit.ManicTime.Shared
 {
     public class LruCache<TKey, TValue>
     {
