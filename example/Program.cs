@@ -6,7 +6,7 @@ using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 using var host = PluginHost.Load(AppContext.BaseDirectory);
-Console.WriteLine("ready; commands: types, document <process name> <window title> [process id] [product major version], set <setting> <value>, quit");
+Console.WriteLine("ready; commands: types, document <process name> <window title> [process id] [product major version], set <setting> <value>, status <process name> <process id>, quit");
 string line;
 while ((line = Console.ReadLine()) != null && line != "quit")
 {
@@ -19,6 +19,8 @@ while ((line = Console.ReadLine()) != null && line != "quit")
             case "types":
                 foreach (var retreiver in host.DocumentRetreivers)
                     Console.WriteLine($"document retriever: {retreiver.GetType().FullName}");
+                foreach (var provider in host.StatusProviders)
+                    Console.WriteLine($"status provider: {provider.GetType().FullName}");
                 break;
             case "document":
                 var document = host.GetDocument(new ApplicationInfo
@@ -31,6 +33,10 @@ while ((line = Console.ReadLine()) != null && line != "quit")
                 Console.WriteLine(document == null
                     ? "no document"
                     : $"DocumentName: {document.DocumentName}\nDocumentGroupName: {document.DocumentGroupName}\nDocumentType: {document.DocumentType}\nTitle: {document.Title}");
+                break;
+            case "status":
+                var status = host.GetStatus(new ActiveProcess { ProcessName = words[1], ProcessId = int.Parse(words[2]) });
+                Console.WriteLine(status?.ToString() ?? "no status");
                 break;
             case "set":
                 host.Settings.Set(words[1], words[2]);

@@ -19,7 +19,7 @@ namespace ManicTime
         void ConfigureServices(IServiceCollection services);
     }
 
-    public sealed class PluginHost : IDisposable
+    public sealed partial class PluginHost : IDisposable
     {
         private readonly ServiceProvider _services;
 
