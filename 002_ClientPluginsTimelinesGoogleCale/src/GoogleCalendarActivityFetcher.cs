@@ -12,13 +12,9 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Plugins.Timelines.Images;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
-using Finkit.ManicTime.Shared.Extensions;
-using Finkit.ManicTime.Shared.Iconography;
-using Finkit.ManicTime.Shared.Localization;
 using Finkit.ManicTime.Shared.Time;
 using Finkit.ManicTime.Common;
 

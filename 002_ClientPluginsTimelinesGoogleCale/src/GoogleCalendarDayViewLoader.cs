@@ -1,6 +1,6 @@
-using Oblatix.CyveTor.Client.Views.DayView;
-using Oblatix.CyveTor.Plugins;
-using Oblatix.CyveTor.Shared.Helpers;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +22,7 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
 		_googleCalendarImporter = googleCalendarImporter;
 	}
 
-	public void BeginLoad(Dictionary<Oblatix.CyveTor.Plugins.Timelines.Timeline, dynamic> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Oblatix.CyveTor.Plugins.Timelines.Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+	public void BeginLoad(Dictionary<Finkit.ManicTime.Plugins.Timelines.Timeline, dynamic> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Finkit.ManicTime.Plugins.Timelines.Timeline, DayViewLoadResult>, Exception> onLoadComplete)
 	{
 		// The callback runs on the worker thread, once per timeline, so a failure in one timeline
 		// does not stop the others from loading.
@@ -35,11 +35,11 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
 					try
 					{
 						onLoadComplete(new[] { timeline }.ToDictionary(t => t, t => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)t).TimelineKey,
-									() => _timelineEntityFactory.Create<Oblatix.CyveTor.Plugins.Groups.Group>(timeline),
-									() => _timelineEntityFactory.Create<Oblatix.CyveTor.Plugins.Activities.Activity>(timeline),
+									() => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline),
+									() => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(timeline),
 									((GoogleCalendarTimeline)t).CalendarsToShow,
 									fromLocalTime, toLocalTime),
-								Array.Empty<Oblatix.CyveTor.Plugins.Folders.Folder>(), null)), null);
+								Array.Empty<Finkit.ManicTime.Plugins.Folders.Folder>(), null)), null);
 					}
 					catch (Exception ex)
 					{

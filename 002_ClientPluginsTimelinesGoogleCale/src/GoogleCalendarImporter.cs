@@ -1,8 +1,8 @@
-using Oblatix.CyveTor.Plugins.Activities;
-using Oblatix.CyveTor.Plugins.Groups;
-using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.DayStartShifting;
-using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using System;
 using System.Linq;
 

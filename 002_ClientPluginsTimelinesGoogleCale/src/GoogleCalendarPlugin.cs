@@ -1,4 +1,4 @@
-using Oblatix.CyveTor.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

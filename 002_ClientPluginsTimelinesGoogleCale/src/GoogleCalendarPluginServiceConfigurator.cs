@@ -1,5 +1,5 @@
-using Oblatix.CyveTor.Shared.Plugins.ServiceProviders.Manager;
-using CyveTor;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;

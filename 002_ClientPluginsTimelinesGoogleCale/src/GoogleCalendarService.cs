@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ClientPlugins.Timelines.GoogleCalendar.Properties;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;

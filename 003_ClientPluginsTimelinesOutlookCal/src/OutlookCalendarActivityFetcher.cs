@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             _globalAppSettings = globalAppSettings;
         }
 
-        public IEnumerable<Activity> Enumerate(Oblatix.ManicTime.Plugins.Timelines.Timeline timeline, int startDate,
+        public IEnumerable<Activity> Enumerate(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, int startDate,
             int endDate, string? query, bool matchAll)
         {
             var startDayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var outlookCalendarTimeline = (OutlookCalendarTimeline) timeline;
                 var activities = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
                     outlookCalendarTimeline.UseCategories,
-                    () => _activityEntityFactory.Create<Oblatix.ManicTime.Plugins.Groups.Group>(outlookCalendarTimeline),
+                    () => _activityEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(outlookCalendarTimeline),
                     () => _activityEntityFactory.Create<Activity>(outlookCalendarTimeline),
                     day.AsStartDateTime(startDayStartShift),
                     (day + 1).AsStartDateTime(startDayStartShift), startDayStartShift);

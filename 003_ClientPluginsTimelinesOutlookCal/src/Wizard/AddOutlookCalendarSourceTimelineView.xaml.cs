@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Main.Wizard;
 using Finkit.ManicTime.Common;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
