@@ -24,6 +24,9 @@ namespace Finkit.ManicTime.Shared.AppSettings
             lock (_lock) return new Snapshot(new Dictionary<string, string>(_values));
         }
 
+        /// <summary>The host's form with a scope and a refresh flag: this stand-in has one scope, always current.</summary>
+        public IGlobalAppSettingsSnapshot GetSnapshot(object scope, bool refresh) => GetSnapshot();
+
         /// <summary>Tells the handler of later changes; an exception from it is logged.</summary>
         public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> handler)
         {

@@ -35,17 +35,25 @@ namespace ManicTime
             var contexts = assemblies.ToDictionary(a => a, a => new PluginContext(a));
             var services = new ServiceCollection();
             services.AddSingleton(Settings);
-            foreach (var type in assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            services.AddTimelineServices();
+            foreach (var type in assemblies.SelectMany(LoadableTypes).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var withContext = type.GetConstructor(new[] { typeof(PluginContext) });
                 var configurator = withContext != null ? withContext.Invoke(new object[] { contexts[type.Assembly] }) : Activator.CreateInstance(type);
                 ((IServiceConfigurator)configurator!).ConfigureServices(services);
             }
             _services = services.BuildServiceProvider();
-            Plugins = assemblies.SelectMany(a => a.GetTypes())
+            Plugins = assemblies.SelectMany(LoadableTypes)
                 .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
                 .Select(t => Create(t, contexts[t.Assembly]))
                 .ToArray();
+        }
+
+        /// <summary>The types that load here: a WPF view's base type does not.</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null)!; }
         }
 
         /// <summary>Loads the part assemblies built beside the program.</summary>
@@ -121,7 +129,11 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
         {
             AssemblyDir = Path.GetDirectoryName(assembly.Location)!;
             ContentDir = Path.Combine(global::ManicTime.PluginHost.DataDir, "Plugins", assembly.GetName().Name!);
+            Spec = assembly.GetName().Name!;
         }
+
+        /// <summary>The part, as the timeline types it registers name it.</summary>
+        public string Spec { get; }
 
         public string AssemblyDir { get; }
         public string ContentDir { get; }
