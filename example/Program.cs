@@ -1,12 +1,17 @@
 // The start: does the host's part and no more. Loads every part built beside it, then reads typed commands.
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Plugins.Activities;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
 
 using var host = PluginHost.Load(AppContext.BaseDirectory);
-Console.WriteLine("ready; commands: types, document <process name> <window title> [process id] [product major version], set <setting> <value>, quit");
+Console.WriteLine("ready; commands: types, dayview <timeline file> <from> <to>, search <timeline file> <first day> <last day>, document <process name> <window title> [process id] [product major version], set <setting> <value>, quit");
 string line;
 while ((line = Console.ReadLine()) != null && line != "quit")
 {
@@ -17,8 +22,33 @@ while ((line = Console.ReadLine()) != null && line != "quit")
         switch (words[0])
         {
             case "types":
+                foreach (var type in host.Services.GetRequiredService<TimelineTypeRegistry>().TimelineTypes)
+                    Console.WriteLine($"timeline type: {type.TypeName} ({type.Spec})");
+                var sourceTypes = host.Services.GetRequiredService<SourceTypeRegistry>();
+                foreach (var type in sourceTypes.SourceTypes)
+                    Console.WriteLine($"source type: {type.TypeName}");
+                foreach (var (name, loader) in sourceTypes.DayViewLoaders)
+                    Console.WriteLine($"day view loader: {name} {loader.GetType().FullName}");
+                foreach (var (name, fetcher) in sourceTypes.ActivityFetchers)
+                    Console.WriteLine($"activity fetcher: {name} {fetcher.GetType().FullName}");
+                foreach (var (name, factory) in sourceTypes.AddTimelineViewModelFactories)
+                    Console.WriteLine($"wizard: {name} {factory.GetType().GetGenericArguments()[0].FullName}");
                 foreach (var retreiver in host.DocumentRetreivers)
                     Console.WriteLine($"document retriever: {retreiver.GetType().FullName}");
+                break;
+            case "dayview":
+                var dayView = host.LoadDayView(host.LoadTimeline(words[1]), ParseTime(words[2]), ParseTime(words[3]));
+                foreach (var activity in dayView.Activities) PrintActivity(activity);
+                Console.WriteLine($"{dayView.Activities.Length} activities");
+                break;
+            case "search":
+                var found = 0;
+                foreach (var activity in host.SearchActivities(host.LoadTimeline(words[1]), ParseTime(words[2]), ParseTime(words[3])))
+                {
+                    PrintActivity(activity);
+                    found++;
+                }
+                Console.WriteLine($"{found} activities");
                 break;
             case "document":
                 var document = host.GetDocument(new ApplicationInfo
@@ -46,3 +76,8 @@ while ((line = Console.ReadLine()) != null && line != "quit")
         Console.WriteLine($"error: {e.Message}");
     }
 }
+
+static DateTime ParseTime(string value) => DateTime.Parse(value, CultureInfo.InvariantCulture);
+
+static void PrintActivity(Activity activity) =>
+    Console.WriteLine($"{activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm} | {activity.DisplayName} | {activity.Group?.DisplayName} | {(activity.IsActive ? "active" : "inactive")}");
