@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -20,6 +24,47 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         public const string SourceTypeName = "ManicTime/OutlookCalendar";
         public const string TimelineTypeName = "ManicTime/OutlookCalendar";
+
+        public OutlookCalendarPlugin(
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            OutlookCalendarDayViewLoader loader,
+            Func<AddOutlookCalendarSourceTimelineViewModel?> createAddOutlookCalendarSourceTimelineViewModel,
+            OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+        {
+            var tl = new TimelineType(
+                timelineTypeSpec: pluginContext.Spec,
+                typeName: TimelineTypeName,
+                getGenericDisplayName: () => translator.GetTranslation(cp)
+            ).WithAllowMultipleInstances(true);
+
+            timelineTypeRegistry.RegisterTimeline(tl);
+
+            timelineTypeRegistry.RegisterTimelineFactory(
+                typeName: TimelineTypeName,
+                timelineFactory: () => new OutlookCalendarTimeline(tl, SourceTypeName, TimelineTypeName,
+                    timeline => timeline.TimelineType.GetDefaultDisplayName()));
+
+            timelineTypeRegistry.RegisterTimelineEntityFactory(
+                typeName: TimelineTypeName,
+                timelineEntityFactory: () => new SingleGroupActivity());
+
+            sourceTypeRegistry.RegisterSourceType(new SourceType(
+                typeName: SourceTypeName,
+                getGenericName: () => translator.GetTranslation(cp),
+                sortOrder: 8)
+                .WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+
+            sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+
+            sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, outlookCalendarActivityFetcher);
+
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(
+                timelineTypeName: TimelineTypeName,
+                addTimelineViewModelFactory: createAddOutlookCalendarSourceTimelineViewModel);
+        }
     }
 
     public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
@@ -30,6 +75,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // type.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 

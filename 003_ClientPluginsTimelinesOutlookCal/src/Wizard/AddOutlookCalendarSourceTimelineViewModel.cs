@@ -136,7 +136,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 			OnPropertyChanged(nameof(MultipleCalendars));
 		}
 
-		private Color GetExistingCalendarColor(string calendarId)
+		private int GetExistingCalendarColor(string calendarId)
 		{
 			if (State.EditedTimeline != null)
 			{
@@ -171,8 +171,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				OutlookCalendarTimeline timeline;
 				if (State.EditedTimeline == null)
 				{
-					timeline = (OutlookCalendarTimeline)_timelineFactory.Create("Client.Outlook", "Client.Outlook");
-					timeline.SourceTypeName = "Client.Outlook";
+					timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
+					timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
 				}
 				else
 				{
