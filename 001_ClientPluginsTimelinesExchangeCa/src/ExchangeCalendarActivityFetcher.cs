@@ -7,6 +7,7 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Time;
 using System.Collections.Generic;
@@ -43,26 +44,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // Converts the whole-day numbers into a time range using the configured day start
             // shift, so a day boundary matches the one the app uses elsewhere.
-            var dayStarShift = new DayStartShift(_globalAppSettings.DayStartShift);
-            foreach ((DateTimeRange dateTimeRange, Activity activity) in
-                _office365CalenderService.GetEvents(dayStarShift.GetDateTimeRange(startDate, endDate)))
-            {
-                // A new group is created for each event, all with the same colour, so events are
-                // never merged into a shared group.
-                var group = _timelineEntityFactory.Create<Group>(timeline);
-                group.Color = ColorLib.ParseArgbString("#6A8BDC");
-
-                var activityToInsert = _timelineEntityFactory.Create<Activity>(timeline);
-                activityToInsert.StartTime = dateTimeRange.Start;
-                activityToInsert.EndTime = dateTimeRange.End;
-                activityToInsert.Group = group;
-                // Only the tag is copied from the service's activity; times come from the paired
-                // range, not from the activity itself.
-                activityToInsert.Tag = activity.Tag;
-
-                // The enumeration is lazy, so the calendar is only queried as the caller iterates.
-                yield return activityToInsert;
-            }
+            var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+            var dateTimeRange = new DayStartShift(dayStartShift).GetDateTimeRange(startDate, endDate);
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeTimeline.AccessToken != null)
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+            return ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
+                dateTimeRange.Start, dateTimeRange.End, _office365CalenderService, _ipe.Decrypt, dayStartShift);
         }
     }
 }

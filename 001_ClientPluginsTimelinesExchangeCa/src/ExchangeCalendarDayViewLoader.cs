@@ -7,6 +7,7 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Time;
 using System;
@@ -63,25 +64,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // each one its own entity instances.
                     foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
-                        var activities = Array.Empty<Activity>();
-
-                        foreach ((DateTimeRange range, Activity activity) in
-                            _office365CalenderService.GetEvents(new DateTimeRange
-                                { Start = fromLocalTime, End = toLocalTime }))
-                        {
-                            var group = _timelineEntityFactory.Create<Group>(timeline);
-                            group.Color = ColorLib.ParseArgbString("#6A8BDC");
-
-                            var activityToInsert = _timelineEntityFactory.Create<Activity>(timeline);
-                            activityToInsert.StartTime = range.Start;
-                            activityToInsert.EndTime = range.End;
-                            activityToInsert.Group = group;
-                            activityToInsert.Tag = activity.Tag;
-
-                            // Adding copies the array each time, which is quadratic in the number
-                            // of events for a day.
-                            activities = ArrayHelpers.Add(activityToInsert, activities);
-                        }
+                        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                        if (exchangeTimeline.AccessToken != null)
+                            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+                        var activities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
+                            fromLocalTime, toLocalTime, _office365CalenderService, _ipe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift());
 
                         // No folders and a null third value are reported; only activities come
                         // from the calendar.

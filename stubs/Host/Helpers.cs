@@ -11,14 +11,6 @@ using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using Newtonsoft.Json;
 
-namespace Finkit.ManicTime.Shared
-{
-    public static class ColorLib
-    {
-        public static int ParseArgbString(string value) => ColorHelper.ToArgb(value);
-    }
-}
-
 namespace Finkit.ManicTime.Shared.Helpers
 {
     /// <summary>Colours are ints: 0xRRGGBB, or 0xAARRGGBB where the name says ARGB.</summary>
@@ -41,12 +33,6 @@ namespace Finkit.ManicTime.Shared.Helpers
     public static class ThreadHelper
     {
         public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
-    }
-
-    public static class ArrayHelpers
-    {
-        /// <summary>A new array: the array with the item at its end.</summary>
-        public static T[] Add<T>(T item, T[] array) => array.Append(item).ToArray();
     }
 
     public static class EnumerableExtensions

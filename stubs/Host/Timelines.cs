@@ -121,7 +121,6 @@ namespace Finkit.ManicTime.Plugins.Activities
         public DateTimeOffset EndTime { get; set; }
         public bool IsActive { get; set; } = true;
         public Group Group { get; set; }
-        public object Tag { get; set; }
     }
 
     /// <summary>An activity that belongs to exactly one group.</summary>
@@ -342,7 +341,7 @@ namespace ManicTime
             var timeline = host.Services.GetRequiredService<ITimelineFactory>().Create(typeName, typeName);
             timeline.TimelineKey = (string)file["TimelineKey"];
             foreach (var property in (file["Properties"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
-                timeline.Properties[property.Name] = property.Value.Type == JTokenType.String ? (string)property.Value : property.Value;
+                timeline.Properties[property.Name] = property.Value.Type == JTokenType.String ? (object)(string)property.Value : property.Value;
             return timeline;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common.Properties;
@@ -172,7 +173,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     this.UpdateInterval = "60";
 
                 if (this.IsAuthSuccess)
+                {
+                    this.SaveTimeline();
                     return true;
+                }
 
                 // This shows the failed status so the user can see why the page will not advance.
                 this.ConnectionStatusVisible = true;
@@ -185,6 +189,29 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// settings.
         /// </summary>
         private int ExchangeColor => this.State.EditedTimeline != null ? ((ExchangeCalendarTimeline)this.State.EditedTimeline).Color : ColorHelper.RgbValuesToColor(Settings.Default.NewTimelineRed, Settings.Default.NewTimelineGreen, Settings.Default.NewTimelineBlue);
+
+        /// <summary>
+        /// Creates the timeline, or takes the edited one, and gives it the page's values and the
+        /// tested credentials.
+        /// </summary>
+        private void SaveTimeline()
+        {
+            var timeline = this.State.EditedTimeline == null
+                ? (ExchangeCalendarTimeline)this.tf.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName)
+                : (ExchangeCalendarTimeline)this.State.EditedTimeline;
+            timeline.DisplayName = this.Title;
+            timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(this.UpdateInterval));
+            timeline.Color = this.ExchangeColor;
+            timeline.AccessToken = this.office365Credentials.AccessToken;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(this.office365Credentials.ValidUntilUtc);
+            timeline.SerializedTokenCacheFormat = this.office365Credentials.SerializedTokenCacheFormat;
+            timeline.SerializedTokenCache = this.office365Credentials.SerializedTokenCache.Select(value => (int)value).ToArray();
+
+            if (this.State.EditedTimeline == null)
+                this.State.AddTimeline(timeline);
+            else
+                this.State.UpdateTimeline(timeline);
+        }
 
         public override WizardModel<TimelineEditorWizardState> GetNextPage()
         {
