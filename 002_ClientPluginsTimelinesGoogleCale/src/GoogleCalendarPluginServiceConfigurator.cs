@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,5 +22,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 		services.AddSingleton<GoogleCalendarDayViewLoader>();
 		services.AddSingleton<GoogleCalendarImporter>();
 		services.AddSingleton<GoogleCalendarActivityFetcher>();
+		services.AddTransient<AddGoogleCalendarTimelineViewModel>();
 	}
 }
