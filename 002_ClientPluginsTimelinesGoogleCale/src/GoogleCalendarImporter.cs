@@ -33,10 +33,10 @@ public class GoogleCalendarImporter
 					group.DisplayName = group.DisplayKey = calendarGroup.Title;
 					group.Color = calendarGroup.Color;
 					// All-day events are always kept; timed events are kept only if they start on
-					// or before the shifted start of from and end on or after the shifted start of
-					// to.
+					// or before the shifted start of to and end on or after the shifted start of
+					// from, so every event that overlaps the range.
 					return calendarGroup.CalendarEvents
-						.Where(e => e.IsAllDay || (e.StartTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift) && e.EndTime.FromUnshiftedDateTime() >= to.AsStartDate(dayStartShift)))
+						.Where(e => e.IsAllDay || (e.StartTime.FromUnshiftedDateTime() <= to.AsStartDate(dayStartShift) && e.EndTime.FromUnshiftedDateTime() >= from.AsStartDate(dayStartShift)))
 							.Select(e =>
 							{
 								var activity = createActivity();
