@@ -80,6 +80,8 @@ public static class CalendarServer
             return Results.Text(envelope.ToString(SaveOptions.DisableFormatting), "text/xml; charset=utf-8");
         });
 
+        GoogleCalendar.Map(app, Data);
+
         app.Start();
         return app;
 
