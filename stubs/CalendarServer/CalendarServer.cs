@@ -1,4 +1,4 @@
-// Stand-in for the calendar services the calendar parts call (Graph REST, EWS SOAP): serves the calendars
+// Stand-in for the calendar services the calendar parts call (Graph REST, EWS SOAP, Google Calendar REST): serves the calendars
 // of a JSON data file, checks the credentials and filters by the range asked.
 using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
@@ -79,6 +79,8 @@ public static class CalendarServer
                 new XElement(M + "FindItemResponse", new XElement(M + "ResponseMessages", message))));
             return Results.Text(envelope.ToString(SaveOptions.DisableFormatting), "text/xml; charset=utf-8");
         });
+
+        GoogleCalendar.Map(app, Data);
 
         app.Start();
         return app;
