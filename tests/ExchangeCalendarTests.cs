@@ -29,7 +29,9 @@ public class ExchangeCalendarTests : IDisposable
               {"id": "e2", "subject": "Review", "location": "Room 4", "categories": ["Cat1", "Cat2"], "start": "2026-12-14T09:00:00Z", "end": "2026-12-14T10:00:00Z"},
               {"id": "e3", "subject": "Holiday", "isAllDay": true, "start": "2026-12-14", "end": "2026-12-15"},
               {"id": "e4", "subject": "Night", "start": "2026-12-14T23:00:00Z", "end": "2026-12-15T01:00:00Z"},
-              {"id": "e5", "subject": "Next", "start": "2026-12-15T12:00:00Z", "end": "2026-12-15T13:00:00Z"}]}]}
+              {"id": "e5", "subject": "Next", "start": "2026-12-15T12:00:00Z", "end": "2026-12-15T13:00:00Z"},
+              {"id": "e6", "subject": "Away", "isAllDay": true, "start": "2026-12-15", "end": "2026-12-16"},
+              {"id": "e7", "subject": "Early", "start": "2026-12-15T05:00:00Z", "end": "2026-12-15T05:30:00Z"}]}]}
             """);
         _server = CalendarServer.Start(data, "http://127.0.0.1:0", "https://127.0.0.1:0");
         Environment.SetEnvironmentVariable("EXCHANGE_GRAPH_URL", _server.Urls.First(u => u.StartsWith("http:")) + "/v1.0/");
@@ -89,11 +91,17 @@ public class ExchangeCalendarTests : IDisposable
         Assert.Equal(DayLines, Lines(_host.LoadDayView(PasswordTimeline("secret"), Day, Day.AddDays(1)).Activities));
     }
 
+    // Newest day first; the second day's all-day event, the night event's part of each day, and with a day start shift the early event of the 15th.
     [Fact]
-    public void SearchListsTheEventsOfEachDay()
+    public void SearchListsForEachDayWhatItsDayViewLists()
     {
-        Assert.Equal(new[] { "Holiday", "Review at Room 4 (Cat1,Cat2)", "Night", "Next" },
-            _host.SearchActivities(TokenTimeline("token-1"), Day, Day.AddDays(1)).Select(a => a.DisplayName));
+        foreach (var shift in new[] { "00:00", "04:00" })
+        {
+            _host.Settings.Set("DayStartShift", shift);
+            foreach (var timeline in new[] { TokenTimeline("token-1"), PasswordTimeline("secret") })
+                Assert.Equal(Lines(_host.LoadDayView(timeline, Day.AddDays(1), Day.AddDays(2)).Activities).Concat(Lines(_host.LoadDayView(timeline, Day, Day.AddDays(1)).Activities)),
+                    Lines(_host.SearchActivities(timeline, Day, Day.AddDays(1)).ToArray()));
+        }
     }
 
     [Fact]

@@ -9,7 +9,7 @@ using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Logging;
-using Finkit.ManicTime.Shared.Time;
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -42,15 +42,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAll)
         {
-            // Converts the whole-day numbers into a time range using the configured day start
-            // shift, so a day boundary matches the one the app uses elsewhere.
+            // Asks the importer one day at a time, from endDate back to startDate, with each day's
+            // unshifted bounds as the day view loader gets them; the importer applies the day start
+            // shift itself, so each day lists what its day view lists.
             var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
-            var dateTimeRange = new DayStartShift(dayStartShift).GetDateTimeRange(startDate, endDate);
             var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
             if (exchangeTimeline.AccessToken != null)
                 _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
-            return ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
-                dateTimeRange.Start, dateTimeRange.End, _office365CalenderService, _ipe.Decrypt, dayStartShift);
+            for (var day = endDate; day >= startDate; day--)
+                foreach (var activity in ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
+                    day.AsStartDateTime(TimeSpan.Zero), (day + 1).AsStartDateTime(TimeSpan.Zero), _office365CalenderService, _ipe.Decrypt, dayStartShift))
+                    yield return activity;
         }
     }
 }

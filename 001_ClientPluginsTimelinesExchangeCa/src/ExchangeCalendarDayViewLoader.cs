@@ -9,7 +9,6 @@ using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Time;
 using System;
 using System.Collections.Generic;
 using System.Linq;

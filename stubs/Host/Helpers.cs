@@ -74,26 +74,6 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
     }
 }
 
-namespace Finkit.ManicTime.Shared.Time
-{
-    public class DateTimeRange
-    {
-        public DateTime Start { get; set; }
-        public DateTime End { get; set; }
-    }
-
-    public class DayStartShift
-    {
-        private readonly TimeSpan _dayStartShift;
-
-        public DayStartShift(TimeSpan dayStartShift) => _dayStartShift = dayStartShift;
-
-        /// <summary>From the start of the first day to the end of the last.</summary>
-        public DateTimeRange GetDateTimeRange(int startDate, int endDate) =>
-            new DateTimeRange { Start = startDate.AsStartDateTime(_dayStartShift), End = (endDate + 1).AsStartDateTime(_dayStartShift) };
-    }
-}
-
 namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
 {
     public static class PluginDescriptionExtensions
