@@ -43,8 +43,12 @@ public static class CalendarServer
                 }.Where(p => p.Key == "id" || select.Contains(p.Key))));
             return Results.Json(new JsonObject { ["value"] = new JsonArray(events.ToArray<JsonNode>()) });
         });
-        app.MapGet("/v1.0/me/mailboxSettings/timeZone", (HttpRequest request) => TimeZone(request, "value"));
-        app.MapGet("/v1.0/me/mailboxsettings", (HttpRequest request) => TimeZone(request, "timeZone"));
+        app.MapGet("/v1.0/me/mailboxSettings/timeZone", (HttpRequest request) =>
+        {
+            var data = Data();
+            if (request.Headers.Authorization != $"Bearer {data["accessToken"]}") return InvalidToken;
+            return Results.Json(new JsonObject { ["value"] = data["timeZone"]!.DeepClone() });
+        });
 
         app.MapPost("/EWS/Exchange.asmx", async (HttpRequest request) =>
         {
@@ -84,13 +88,6 @@ public static class CalendarServer
 
         app.Start();
         return app;
-
-        IResult TimeZone(HttpRequest request, string member)
-        {
-            var data = Data();
-            if (request.Headers.Authorization != $"Bearer {data["accessToken"]}") return InvalidToken;
-            return Results.Json(new JsonObject { [member] = data["timeZone"]!.DeepClone() });
-        }
     }
 
     private static readonly IResult InvalidToken =

@@ -9,10 +9,7 @@ namespace Finkit.ManicTime.Shared
         private readonly object _lock = new object();
         private readonly int? _capacity;
         private readonly TimeSpan? _duration;
-        private readonly Action<TKey, TValue> _onRemoved;
-        private readonly Func<DateTime> _now;
-        private readonly bool _slidingExpiration;
-        private readonly Dictionary<TKey, LinkedListNode<Entry>> _entries;
+        private readonly Dictionary<TKey, LinkedListNode<Entry>> _entries = new Dictionary<TKey, LinkedListNode<Entry>>();
         private readonly LinkedList<Entry> _order = new LinkedList<Entry>();
 
         public LruCache(int capacity, TimeSpan duration) : this(capacity, duration, null, null, null, false)
@@ -23,10 +20,6 @@ namespace Finkit.ManicTime.Shared
         {
             _capacity = capacity;
             _duration = duration;
-            _entries = new Dictionary<TKey, LinkedListNode<Entry>>(comparer);
-            _onRemoved = onRemoved;
-            _now = now ?? (() => DateTime.UtcNow);
-            _slidingExpiration = slidingExpiration;
         }
 
         public TValue this[TKey key]
@@ -36,7 +29,7 @@ namespace Finkit.ManicTime.Shared
                 lock (_lock)
                 {
                     Remove(key);
-                    _entries[key] = _order.AddFirst(new Entry { Key = key, Value = value, Expires = Expiry() });
+                    _entries[key] = _order.AddFirst(new Entry { Key = key, Value = value, Expires = _duration == null ? DateTime.MaxValue : DateTime.UtcNow + _duration.Value });
                     if (_order.Count > _capacity) Remove(_order.Last!.Value.Key);
                 }
             }
@@ -49,25 +42,21 @@ namespace Finkit.ManicTime.Shared
             lock (_lock)
             {
                 if (!_entries.TryGetValue(key, out var node)) return default!;
-                if (node.Value.Expires <= _now())
+                if (node.Value.Expires <= DateTime.UtcNow)
                 {
                     Remove(key);
                     return default!;
                 }
                 _order.Remove(node);
                 _order.AddFirst(node);
-                if (_slidingExpiration) node.Value.Expires = Expiry();
                 return node.Value.Value;
             }
         }
-
-        private DateTime Expiry() => _duration == null ? DateTime.MaxValue : _now() + _duration.Value;
 
         private void Remove(TKey key)
         {
             if (!_entries.Remove(key, out var node)) return;
             _order.Remove(node);
-            _onRemoved?.Invoke(key, node.Value.Value);
         }
 
         private sealed class Entry
