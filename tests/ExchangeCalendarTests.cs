@@ -16,13 +16,15 @@ public class ExchangeCalendarTests : IDisposable
 {
     private const string Type = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
     private static readonly DateTime Day = new DateTime(2026, 12, 14);
+    // Eleven events on 2026-12-20: more than the service's page of ten.
+    private static readonly string Meetings = string.Join(",", Enumerable.Range(10, 11).Select(h => $$"""{"id": "m{{h}}", "subject": "M", "start": "2026-12-20T{{h}}:00:00Z", "end": "2026-12-20T{{h}}:30:00Z"}"""));
     private readonly WebApplication _server;
     private readonly PluginHost _host = PluginHost.Load(typeof(ExchangeCalendarPlugin).Assembly);
 
     public ExchangeCalendarTests()
     {
         var data = Path.GetTempFileName();
-        File.WriteAllText(data, """
+        File.WriteAllText(data, $$"""
             {"accessToken": "token-1", "userName": "alice", "password": "secret", "timeZone": "UTC", "calendars": [{"id": "c", "events": [
               {"id": "e0", "subject": "Before", "isAllDay": true, "start": "2026-12-13", "end": "2026-12-14"},
               {"id": "e1", "subject": "Late", "start": "2026-12-13T20:00:00Z", "end": "2026-12-13T21:00:00Z"},
@@ -31,7 +33,8 @@ public class ExchangeCalendarTests : IDisposable
               {"id": "e4", "subject": "Night", "start": "2026-12-14T23:00:00Z", "end": "2026-12-15T01:00:00Z"},
               {"id": "e5", "subject": "Next", "start": "2026-12-15T12:00:00Z", "end": "2026-12-15T13:00:00Z"},
               {"id": "e6", "subject": "Away", "isAllDay": true, "start": "2026-12-15", "end": "2026-12-16"},
-              {"id": "e7", "subject": "Early", "start": "2026-12-15T05:00:00Z", "end": "2026-12-15T05:30:00Z"}]}]}
+              {"id": "e7", "subject": "Early", "start": "2026-12-15T05:00:00Z", "end": "2026-12-15T05:30:00Z"},
+              {{Meetings}}]}]}
             """);
         _server = CalendarServer.Start(data, "http://127.0.0.1:0", "https://127.0.0.1:0");
         Environment.SetEnvironmentVariable("EXCHANGE_GRAPH_URL", _server.Urls.First(u => u.StartsWith("http:")) + "/v1.0/");
@@ -83,6 +86,7 @@ public class ExchangeCalendarTests : IDisposable
     public void TokenTimelineDayViewHoldsTheDaysEvents()
     {
         Assert.Equal(DayLines, Lines(_host.LoadDayView(TokenTimeline("token-1"), Day, Day.AddDays(1)).Activities));
+        Assert.Equal(11, _host.LoadDayView(TokenTimeline("token-1"), Day.AddDays(6), Day.AddDays(7)).Activities.Length);
     }
 
     [Fact]

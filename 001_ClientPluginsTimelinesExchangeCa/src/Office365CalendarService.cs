@@ -39,8 +39,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var uri = (Environment.GetEnvironmentVariable("EXCHANGE_GRAPH_URL") ?? "https://graph.microsoft.com/v1.0/") + "me/calendarview" + "?$orderby=start/dateTime"
                      + "&$select=subject,start,isAllDay,end,id,showAs,location,categories" + $"&startDateTime={from:s}&endDateTime={to:s}";
 
-            var json = await SendAsync(uri, timeline).ConfigureAwait(false);
-            var value = JToken.Parse(json)["value"];
+            var page = JToken.Parse(await SendAsync(uri, timeline).ConfigureAwait(false));
+            var value = page["value"];
+            // The view comes in pages; each page's "@odata.nextLink" is the address of the next.
+            while (value is JArray items && page["@odata.nextLink"] != null)
+            {
+                page = JToken.Parse(await SendAsync((string)page["@odata.nextLink"], timeline).ConfigureAwait(false));
+                items.Merge(page["value"]);
+            }
             // A response without a "value" array yields null rather than an empty array.
             if (value != null)
                 return JsonConvert.DeserializeObject<Office365CalendarItem[]>(value.ToString(), JsonSettings.Default);

@@ -45,9 +45,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             calendarView.MaxEntriesReturned = int.MaxValue;
             calendarView.MaxEntriesReturnedSpecified = true;
 
-            // The return value is lazy: the Cast runs when the caller enumerates the result.
-            var response = GetCalendarItems(client, calendarView);
-            return response;
+            // The return value is lazy: the Cast runs when the caller enumerates the result. The
+            // client is closed once answered, and aborted when the call fails.
+            try
+            {
+                var response = GetCalendarItems(client, calendarView);
+                client.Close();
+                return response;
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
         }
 
         private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType calendarView)
