@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Threading;
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
@@ -84,6 +87,22 @@ public class GoogleCalendarTests : IDisposable
     {
         Assert.Empty(_host.SearchActivities(Timeline("primary", "team"), new DateTime(2026, 12, 17), new DateTime(2026, 12, 20)));
         AssertStopsAtHiddenValue(() => _host.SearchActivities(Timeline("primary", "team"), new DateTime(2026, 12, 13), new DateTime(2026, 12, 15)).ToList());
+    }
+
+    [Fact]
+    public void EditPageShowsTheCalendarListErrorAndKeepsSignInOff()
+    {
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", "http://127.0.0.1:1/calendar/v3/");
+        var page = (AddGoogleCalendarTimelineViewModel)_host.Services.GetRequiredService<SourceTypeRegistry>().AddTimelineViewModelFactories[GoogleCalendarPlugin.TimelineTypeName]();
+        page.State = new TimelineEditorWizardState { EditedTimeline = Timeline("primary") };
+        var loaded = new ManualResetEventSlim();
+        page.AuthorizeCommand.CanExecuteChanged += (_, _) => loaded.Set();
+
+        page.OnViewLoaded(false);
+
+        Assert.True(loaded.Wait(10000));
+        Assert.False(page.AuthorizeCommand.CanExecute);
+        Assert.IsType<HttpRequestException>(page.Error);
     }
 
     [Fact]

@@ -44,7 +44,7 @@ public class GoogleCalendarService
     public async Task GetColors(string timelineKey)
     {
         var credentials = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-        var service = new CalendarService(new BaseClientService.Initializer
+        using var service = new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = credentials,
             ApplicationName = Resources.GoogleCalendarService_ApplicationName
@@ -93,7 +93,7 @@ public class GoogleCalendarService
 
         var credentials = await GetCredentialsAsync(timelineKey, CancellationToken.None);
         //Authentication with Google Calendar
-        var service = new CalendarService(new BaseClientService.Initializer
+        using var service = new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = credentials,
             ApplicationName = Resources.GoogleCalendarService_ApplicationName
@@ -138,7 +138,16 @@ public class GoogleCalendarService
         // SingleEvents expands recurring events into separate instances, so each occurrence in the
         // range comes back as its own item.
         eventsListRequest.SingleEvents = true;
-        return await eventsListRequest.ExecuteAsync();
+        var events = await eventsListRequest.ExecuteAsync();
+        // Each further page, named by NextPageToken, adds its events to the first page's.
+        while (events.NextPageToken != null)
+        {
+            eventsListRequest.PageToken = events.NextPageToken;
+            var page = await eventsListRequest.ExecuteAsync();
+            events.Items = events.Items.Concat(page.Items).ToList();
+            events.NextPageToken = page.NextPageToken;
+        }
+        return events;
     }
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
@@ -146,7 +155,7 @@ public class GoogleCalendarService
         var credentials = await GetCredentialsAsync(timelineKey, CancellationToken.None);
             
         //Authentication with Google Calendar
-        var service = new CalendarService(new BaseClientService.Initializer
+        using var service = new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = credentials,
             ApplicationName = Resources.GoogleCalendarService_ApplicationName_2

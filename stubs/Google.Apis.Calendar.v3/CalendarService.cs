@@ -96,6 +96,9 @@ namespace Google.Apis.Calendar.v3
             [RequestParameter("singleEvents", RequestParameterType.Query)]
             public bool? SingleEvents { get; set; }
 
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public string PageToken { get; set; }
+
             protected override void InitParameters()
             {
                 base.InitParameters();
@@ -103,6 +106,7 @@ namespace Google.Apis.Calendar.v3
                 RequestParameters.Add("timeMin", new Parameter { Name = "timeMin", ParameterType = "query" });
                 RequestParameters.Add("timeMax", new Parameter { Name = "timeMax", ParameterType = "query" });
                 RequestParameters.Add("singleEvents", new Parameter { Name = "singleEvents", ParameterType = "query" });
+                RequestParameters.Add("pageToken", new Parameter { Name = "pageToken", ParameterType = "query" });
             }
         }
     }

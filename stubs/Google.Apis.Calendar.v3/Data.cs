@@ -48,6 +48,9 @@ namespace Google.Apis.Calendar.v3.Data
     {
         [JsonProperty("items")]
         public IList<Event> Items { get; set; }
+
+        [JsonProperty("nextPageToken")]
+        public string NextPageToken { get; set; }
     }
 
     public class Event

@@ -143,8 +143,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         }
         
         /// <summary>
-        /// async void, so an exception from GetListOfCalendars is not caught here. The edit path
-        /// loads the list before sign-in is disabled.
+        /// async void, so an exception from GetListOfCalendars is caught here and shown through
+        /// Error. The edit path loads the list before sign-in is disabled.
         /// </summary>
         public override async void OnViewLoaded(bool isReloaded)
         {
@@ -153,7 +153,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!allowAuthorize)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["AddGoogleCalendar.Name"] : State.EditedTimeline.DisplayName;
-                await GetListOfCalendars();
+                try
+                {
+                    await GetListOfCalendars();
+                }
+                catch (Exception e)
+                {
+                    Error = e;
+                }
             }
             AuthorizeCommand.CanExecute = allowAuthorize;
         }
@@ -166,6 +173,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             try
             {
+                // A new attempt starts without the error of the last one.
+                Error = null;
                 IsRefreshing = true;
                 ShowCancelButton = true;
                 authorizationCancellationTokenSource = new CancellationTokenSource();
@@ -269,8 +278,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["AddGoogleCalendar.Name"] : Title;
             // Any interval set earlier is replaced with five minutes on every save.
             timeline.UpdateInterval = TimeSpan.FromMinutes(5);
-            // Throws if CalendarList was never loaded, for example when the fetch failed.
-            var checkedCalendars = CalendarList.Where(i => i.IsChecked).ToArray();
+            // A list never loaded, for example when the fetch failed, has no checked calendar.
+            var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(i => i.IsChecked).ToArray();
             if (!checkedCalendars.Any())
             {
                 // Holds a translation key as its message and is shown through Error.
