@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -93,6 +94,30 @@ public class CustomTitleTests : IDisposable
         Assert.Equal("/new/Plan.txt", document.DocumentName);
         Assert.Equal("Plan.txt", document.DocumentGroupName);
         Assert.Equal("Other.txt", Find("notepad.exe", "Other.txt - Notepad").DocumentName);
+
+        // The list that answered for the process is read again once it changed.
+        WriteJumpList(Path.Combine(folder, "a1b2c3.automaticDestinations-ms"), ("/new/Plan.txt", new DateTime(2024, 2, 1)), ("/newest/Plan.txt", new DateTime(2024, 4, 1)));
+        File.SetLastWriteTime(Path.Combine(folder, "a1b2c3.automaticDestinations-ms"), DateTime.Now.AddMinutes(1));
+        Assert.Equal("/newest/Plan.txt", Find("notepad.exe", "Plan.txt - Notepad").DocumentName);
+    }
+
+    // The retriever's handler takes the lock that its Dispose holds while it stops the watcher.
+    [Fact]
+    public void WatcherStopsWhileAChangeIsHandled()
+    {
+        var file = Path.Combine(_data, "rules", "rules.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        var watcher = new CustomTitleFileWatcher(file);
+        var handling = new ManualResetEventSlim();
+        var handled = new ManualResetEventSlim();
+        watcher.Changed += (_, _) => { handling.Set(); handled.Wait(); };
+        watcher.Start();
+        File.WriteAllText(file, "x");
+        Assert.True(handling.Wait(5000));
+
+        var stopped = Task.Run(watcher.Stop).Wait(5000);
+        handled.Set();
+        Assert.True(stopped);
     }
 
     private static void WriteJumpList(string path, params (string file, DateTime modified)[] entries)

@@ -91,14 +91,18 @@ public class CustomTitleFileWatcher
 
     private void OnFileChanged(object sender, FileSystemEventArgs e)
     {
+        bool changed;
         lock (syncRoot)
         {
             // The filter matches the file name in any subfolder, so only the exact path, compared
             // ignoring case, counts; the null check drops events that arrive after Stop.
-            if (fileWatcher != null && string.Compare(e.FullPath, filePath, StringComparison.OrdinalIgnoreCase) == 0)
-            {
-                RaiseChanged();
-            }
+            changed = fileWatcher != null && string.Compare(e.FullPath, filePath, StringComparison.OrdinalIgnoreCase) == 0;
+        }
+        // Raised outside the lock: a handler that waits for a lock its owner holds while calling
+        // Stop would otherwise never let Stop in.
+        if (changed)
+        {
+            RaiseChanged();
         }
     }
 
