@@ -83,7 +83,8 @@ public class CustomTitleTests : IDisposable
     {
         var folder = Path.Combine(_config, @"Microsoft\Windows\Recent\AutomaticDestinations");
         Directory.CreateDirectory(folder);
-        WriteJumpList(Path.Combine(folder, "a1b2c3.automaticDestinations-ms"),
+        var jumpList = Path.Combine(folder, "a1b2c3.automaticDestinations-ms");
+        WriteJumpList(jumpList,
             ("/old/Plan.txt", new DateTime(2024, 1, 1)), ("/new/Plan.txt", new DateTime(2024, 2, 1)), ("/new/Plan.txt - a - b.txt", new DateTime(2024, 3, 1)));
         Load();
         File.WriteAllText(LocalRulesFile, "notepad.exe\t(.*) - Notepad\t$1\n");
@@ -96,8 +97,8 @@ public class CustomTitleTests : IDisposable
         Assert.Equal("Other.txt", Find("notepad.exe", "Other.txt - Notepad").DocumentName);
 
         // The list that answered for the process is read again once it changed.
-        WriteJumpList(Path.Combine(folder, "a1b2c3.automaticDestinations-ms"), ("/new/Plan.txt", new DateTime(2024, 2, 1)), ("/newest/Plan.txt", new DateTime(2024, 4, 1)));
-        File.SetLastWriteTime(Path.Combine(folder, "a1b2c3.automaticDestinations-ms"), DateTime.Now.AddMinutes(1));
+        WriteJumpList(jumpList, ("/new/Plan.txt", new DateTime(2024, 2, 1)), ("/newest/Plan.txt", new DateTime(2024, 4, 1)));
+        File.SetLastWriteTime(jumpList, DateTime.Now.AddMinutes(1));
         Assert.Equal("/newest/Plan.txt", Find("notepad.exe", "Plan.txt - Notepad").DocumentName);
     }
 

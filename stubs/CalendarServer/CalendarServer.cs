@@ -42,10 +42,11 @@ public static class CalendarServer
                     ["categories"] = e.Node["categories"]?.DeepClone() ?? new JsonArray()
                 }.Where(p => p.Key == "id" || select.Contains(p.Key)))).ToArray<JsonNode>();
             // Ten events a page, as the service gives them; "@odata.nextLink" asks for the next page.
+            const int pageSize = 10;
             var skip = int.Parse(request.Query["$skip"].FirstOrDefault() ?? "0");
-            var page = new JsonObject { ["value"] = new JsonArray(events.Skip(skip).Take(10).ToArray()) };
-            if (skip + 10 < events.Length)
-                page["@odata.nextLink"] = $"{request.Scheme}://{request.Host}{request.Path}" + QueryString.Create(request.Query.Where(q => q.Key != "$skip").Append(new("$skip", (skip + 10).ToString())));
+            var page = new JsonObject { ["value"] = new JsonArray(events.Skip(skip).Take(pageSize).ToArray()) };
+            if (skip + pageSize < events.Length)
+                page["@odata.nextLink"] = $"{request.Scheme}://{request.Host}{request.Path}" + QueryString.Create(request.Query.Where(q => q.Key != "$skip").Append(new("$skip", (skip + pageSize).ToString())));
             return Results.Json(page);
         });
         app.MapGet("/v1.0/me/mailboxSettings/timeZone", (HttpRequest request) =>
