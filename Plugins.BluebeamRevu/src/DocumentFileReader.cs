@@ -26,9 +26,7 @@ internal static class DocumentFileReader
                 // We don't use the isDeleted at this moment.
                 reader.ReadBoolean();
 
-                var document = readDocument(reader);
-
-                return document;
+                return readDocument(reader);
             })
             .ToArray();
     }

@@ -28,16 +28,14 @@ namespace Plugins.BluebeamRevu
     public class BluebeamRevuRetriever : DocumentRetreiverBase
     {
         readonly Dictionary<int, DateTime> _timestamps = new Dictionary<int, DateTime>();
-        readonly Dictionary<int, ReadOnlyDictionary<string, SourceDocument>> _readOnly = new Dictionary<int, ReadOnlyDictionary<string, SourceDocument>>();
+        readonly Dictionary<int, ReadOnlyDictionary<string, SourceDocument>> _documentsByVersion = new Dictionary<int, ReadOnlyDictionary<string, SourceDocument>>();
 
         protected override bool CheckForProcess(ApplicationInfo application)
         {
             const string appName = "Revu.exe";
             var process = application.ProcessName;
             if (process is null) return false;
-            var res = process.IsAnyOfIgnoringCase(appName, "Revu");
-
-            return res;
+            return process.IsAnyOfIgnoringCase(appName, "Revu");
         }
 
         protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
@@ -60,7 +58,7 @@ namespace Plugins.BluebeamRevu
                 EnsureCacheInitialized(application.ProductMajorPart.Value);
                 // A trailing '*' marks an unsaved document in the title and is stripped so
                 // "Test3*" finds the cache entry "Test3".
-                var info = _readOnly.GetValueOrDefault(application.ProductMajorPart.Value)?.GetValueOrDefault(docBaseName.TrimEnd('*'));
+                var info = _documentsByVersion.GetValueOrDefault(application.ProductMajorPart.Value)?.GetValueOrDefault(docBaseName.TrimEnd('*'));
                 if (info is null)
                 {
                     ApplicationLog.WriteInfo($"No document found with document name {docBaseName}.");
@@ -90,12 +88,12 @@ namespace Plugins.BluebeamRevu
             // In Bluebeam Revu, the processes are named differently and the window title as well
             //Revu:  [wheel] [spinningwheel] Bluebeam Revu x64 2021 - Test3.pdf(*)(Modified)
             //Bluebeam Vu.exe :  [wheel] Bluebeam Vu x64 2021: PV_194020-RE.pdf(*)(Modified)
-            var app_exe_filename1 = GetMatchWithFilter(@"(?<=Bluebeam Revu x64 \d{4} - )(.+)");
-            if (app_exe_filename1 is null)
+            var baseName = GetMatchWithFilter(@"(?<=Bluebeam Revu x64 \d{4} - )(.+)");
+            if (baseName is null)
             {
-                app_exe_filename1 = GetMatchWithFilter(@"(?<=Bluebeam Vu x64 \d{4}: )(.+)");
+                baseName = GetMatchWithFilter(@"(?<=Bluebeam Vu x64 \d{4}: )(.+)");
             }
-            return app_exe_filename1;
+            return baseName;
 
             string? GetMatchWithFilter(string filter)
             {
@@ -126,26 +124,26 @@ namespace Plugins.BluebeamRevu
         /// <summary>
         /// Loads the property cache file for the given product version into the cache.
         /// </summary>
-        private void EnsureCacheInitialized(int processId)
+        private void EnsureCacheInitialized(int majorVersion)
         {
-            var filePath = getSnapshotFileName(processId);
+            var filePath = getSnapshotFileName(majorVersion);
             var file = new FileInfo(filePath);
 
             if (!file.Exists)
             {
                 // A missing file is logged and recorded as an empty dictionary only once per
                 // version, so later calls return quietly without logging again.
-                if (!_readOnly.ContainsKey(processId))
+                if (!_documentsByVersion.ContainsKey(majorVersion))
                 {
                     ApplicationLog.WriteError($"Snapshot file not exists for {file.FullName}");
-                    _readOnly.Add(processId, ReadOnlyDictionary<string, SourceDocument>.Empty);
+                    _documentsByVersion.Add(majorVersion, ReadOnlyDictionary<string, SourceDocument>.Empty);
                 }
                 return;
             }
 
             // Reuses the cached dictionary only when the snapshot's write time still matches the
             // one recorded at load; any rewrite of the file forces a full reload.
-            if (_readOnly.GetValueOrDefault(processId) != null && file.LastWriteTimeUtc == _timestamps.GetValueOrDefault(processId))
+            if (_documentsByVersion.GetValueOrDefault(majorVersion) != null && file.LastWriteTimeUtc == _timestamps.GetValueOrDefault(majorVersion))
             {
                 return;
             }
@@ -155,7 +153,7 @@ namespace Plugins.BluebeamRevu
             // Keys on the name without extension, matching the title text after the trailing '*'
             // is trimmed; when several entries share a base name, the one with the latest
             // LastWriteTime wins, so two folders holding "Test3.pdf" resolve to the newer one.
-            _readOnly[processId] = items
+            _documentsByVersion[majorVersion] = items
                 .Select(d => new
                 {
                     Key = Path.GetFileNameWithoutExtension(d.FileName),
@@ -165,7 +163,7 @@ namespace Plugins.BluebeamRevu
                 .Select(g => g.OrderByDescending(i => i.Value.LastWriteTime).First())
                 .ToReadOnlyDictionary(df => df.Key, df => df.Value);
 
-            _timestamps[processId] = file.LastWriteTimeUtc;
+            _timestamps[majorVersion] = file.LastWriteTimeUtc;
         }
 
         /// <summary>
@@ -203,13 +201,13 @@ namespace Plugins.BluebeamRevu
         /// <summary>
         /// Creates the file name of the property cache file.
         /// </summary>
-        private string getSnapshotFileName(int processId)
+        private string getSnapshotFileName(int majorVersion)
         {
             var localApplicationData =
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
             // For version 21 the path is LocalApplicationData\Temp\21\snapshot.bin.
-            return Path.Combine(Path.Combine(localApplicationData, $@"Temp\{processId}"), "snapshot.bin");
+            return Path.Combine(Path.Combine(localApplicationData, $@"Temp\{majorVersion}"), "snapshot.bin");
         }
     }
 }

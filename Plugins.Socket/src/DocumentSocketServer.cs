@@ -37,13 +37,13 @@ namespace Plugins.Socket
 
 			DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, validTime, null, null, null, false);
 
-			var cs = new System.Timers.Timer
+			var timer = new System.Timers.Timer
 			{
 				AutoReset = true,
 				Interval = 5000
 			};
-			cs.Elapsed += (s, e) => Init();
-			cs.Start();
+			timer.Elapsed += (s, e) => Init();
+			timer.Start();
 
 			Init();
 		}
