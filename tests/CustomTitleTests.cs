@@ -48,7 +48,7 @@ public class CustomTitleTests : IDisposable
     public void LocalRulesComeBeforeCommonRules()
     {
         Load();
-        Assert.Equal(Resource.LoadErrorText, File.ReadAllText(LocalRulesFile));
+        Assert.Equal(Resource.DefaultRulesText, File.ReadAllText(LocalRulesFile));
 
         File.WriteAllText(LocalRulesFile, "# mine\nnotepad.exe\t(.*) - Notepad\tlocal $1\n");
         File.WriteAllText(_retreiver.GetCommonRulesFilePath(), "notepad.exe\t(.*) - Notepad\tcommon $1\nwinword.exe\t(.*) - Word\n");
@@ -160,7 +160,7 @@ public class CustomTitleTests : IDisposable
     [InlineData("default", null, "default", false)]
     public void OldRulesFileIsMovedUnlessLocalRulesExist(string old, string local, string expected, bool oldStays)
     {
-        string Text(string value) => value == "default" ? Resource.LoadErrorText : value;
+        string Text(string value) => value == "default" ? Resource.DefaultRulesText : value;
         var contentDir = new PluginContext(typeof(CustomTitleRetreiver).Assembly).ContentDir;
         var localFile = new CustomTitleRetreiver(null, contentDir, null).GetLocalRulesFilePath();
         Directory.CreateDirectory(Path.GetDirectoryName(localFile)!);

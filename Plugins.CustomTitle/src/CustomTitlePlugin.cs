@@ -32,9 +32,9 @@ namespace Plugins.CustomTitle
 
             Move(Path.Combine(snapshot.DataDir(), "-CustomAppTitle.jason"), _documentRetreiver.GetLocalRulesFilePath());
 
-            // This runs after the migration, so the Resource.LoadErrorText content is written only
+            // This runs after the migration, so the Resource.DefaultRulesText content is written only
             // when no old file was moved into place.
-            Move(_documentRetreiver.GetLocalRulesFilePath());
+            CreateDefaultRulesFile(_documentRetreiver.GetLocalRulesFilePath());
 
             _disposables = appSettings.SafeSubscribe(OnGlobalAppSettingsChange);
 
@@ -56,9 +56,9 @@ namespace Plugins.CustomTitle
             try
             {
                 if (!File.Exists(source)) return;
-                // A source file still holding only the Resource.LoadErrorText content carries no
+                // A source file still holding only the Resource.DefaultRulesText content carries no
                 // user rules, so it is removed instead of migrated.
-                if (File.ReadAllText(source) == Resource.LoadErrorText)
+                if (File.ReadAllText(source) == Resource.DefaultRulesText)
                 {
                     File.Delete(source);
                     return;
@@ -66,9 +66,9 @@ namespace Plugins.CustomTitle
                 if (File.Exists(target))
                 {
                     // An existing target with its own content wins; the source is then left in
-                    // place. A target holding only the Resource.LoadErrorText content is replaced
+                    // place. A target holding only the Resource.DefaultRulesText content is replaced
                     // by the source.
-                    if (File.ReadAllText(target) != Resource.LoadErrorText) return;
+                    if (File.ReadAllText(target) != Resource.DefaultRulesText) return;
                     File.Delete(target);
                 }
                 else EnsureParentDirExists(target);
@@ -83,13 +83,13 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private void Move(string fileName)
+        private void CreateDefaultRulesFile(string fileName)
         {
             try
             {
                 if (File.Exists(fileName)) return;
                 EnsureParentDirExists(fileName);
-                File.WriteAllText(fileName, Resource.LoadErrorText);
+                File.WriteAllText(fileName, Resource.DefaultRulesText);
                 ApplicationLog.WriteInfo("Deleting file {0}", fileName);
             }
             catch (Exception e)
@@ -128,16 +128,16 @@ namespace Plugins.CustomTitle
         {
             var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
             services.AddSingleton(jumpListRecentFileRetriever);
-            CustomTitleRetreiver output;
+            CustomTitleRetreiver customTitleRetreiver;
             services.AddSingleton(
-                output = new CustomTitleRetreiver(
+                customTitleRetreiver = new CustomTitleRetreiver(
                     pluginContext.AssemblyDir,
                     pluginContext.ContentDir, jumpListRecentFileRetriever
                 )
             );
             // The same instance backs both the concrete type and the interface, so both resolve to
             // one object.
-            services.AddSingleton<IDocumentRetreiver>(output);
+            services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
         }
     }
 }

@@ -51,9 +51,9 @@ namespace Plugins.CustomTitle
         /// <summary>
         ///   Looks up a localized string.
         /// </summary>
-        internal static string LoadErrorText {
+        internal static string DefaultRulesText {
             get {
-                return Manager.GetString("PrivateKey", resourceCulture);
+                return Manager.GetString("DefaultRulesText", resourceCulture);
             }
         }
     }
