@@ -30,13 +30,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Otherwise you lock the UI to wait for the fetch to return.
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                var exception = (Exception?)null;
+                Exception? exception = null;
                 // Every requested timeline gets an entry up front, so the callback receives a key
                 // for each one even if loading fails part way.
                 var results = timelinesWithTimestamps.Keys.ToDictionary(t => t, t => default(DayViewLoadResult)!);

@@ -55,7 +55,7 @@ public class ExchangeCalendarPlugin
         // SourceTypeName.
         sourceTypeRegistry.RegisterSourceType(new SourceType(
             typeName: ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
-            getGenericName: () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"),
+            getGenericName: () => translator.GetTranslation(nameKey),
             sortOrder: 7)
             .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
             .WithIcon32Path("Resources/Timelines/ExchangeCalendar/exchange32.png")

@@ -81,14 +81,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             if (response.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
                 throw new Exception($"Error retrieving calendar: {response.FindItemResponse1.ResponseMessages.Items[0].ResponseCode} - {response.FindItemResponse1.ResponseMessages.Items[0].MessageText}");
 
-            var calendartItems = ((FindItemResponseMessageType)response.FindItemResponse1.ResponseMessages.Items[0])
+            var calendarItems = ((FindItemResponseMessageType)response.FindItemResponse1.ResponseMessages.Items[0])
                 .RootFolder.Item as ArrayOfRealItemsType;
 
             // An empty calendar view returns null Items, so an empty array is returned instead.
-            if (calendartItems.Items == null)
+            if (calendarItems.Items == null)
                 return new CalendarItemType[0];
 
-            return calendartItems.Items.Cast<CalendarItemType>();
+            return calendarItems.Items.Cast<CalendarItemType>();
         }
     }
 }

@@ -27,8 +27,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
     /// </summary>
     public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
     {
-        private readonly ITimelineFactory tf;
-        private readonly ITimelineEntityFactory tef;
+        private readonly ITimelineFactory timelineFactory;
+        private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Authentication office365Authentication;
         private readonly Office365Credentials office365Credentials;
         private readonly Office365CalendarService office365CalendarService;
@@ -89,14 +89,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         }
 
         public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory,
-            Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+            Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
-            this.tf = timelineFactory;
-            this.tef = timelineEntityFactory;
+            this.timelineFactory = timelineFactory;
+            this.timelineEntityFactory = timelineEntityFactory;
             this.office365Credentials = credentials;
             this.office365Authentication = authentication;
             this.office365CalendarService = office365CalenderService;
-            this.ipe = iIpe;
+            this.ipe = ipe;
             this.globalAppSettings = globalAppSettings;
             this.Name = Translation.Current["new_exchange_calendar_source"];
             this.Title = Translation.Current["new_exchange_calendar_source"];
@@ -197,7 +197,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private void SaveTimeline()
         {
             var timeline = this.State.EditedTimeline == null
-                ? (ExchangeCalendarTimeline)this.tf.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName)
+                ? (ExchangeCalendarTimeline)this.timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName)
                 : (ExchangeCalendarTimeline)this.State.EditedTimeline;
             timeline.DisplayName = this.Title;
             timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(this.UpdateInterval));
