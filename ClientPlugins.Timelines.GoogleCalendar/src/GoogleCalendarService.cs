@@ -13,7 +13,7 @@ using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using Color = System.Drawing.Color;
 using MediaColor = System.Windows.Media.Color;
-using SelectionMediaBrush = System.Windows.Media.SolidColorBrush;
+using MediaBrush = System.Windows.Media.SolidColorBrush;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -69,14 +69,12 @@ public class GoogleCalendarService
 
             // timelineKey is the user key under which the token is stored in the file store, so
             // each timeline keeps its own sign-in and later calls reuse it without prompting.
-            var credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(
+            return await GoogleWebAuthorizationBroker.AuthorizeAsync(
                 clientSecrets,
                 scopes,
                 timelineKey,
                 cancellationToken,
                 _fileDataStore).ConfigureAwait(false);
-
-            return credential;
         }
         catch (ArgumentException)
         {
@@ -158,7 +156,7 @@ public class GoogleCalendarService
         using var service = new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = credentials,
-            ApplicationName = Resources.GoogleCalendarService_ApplicationName_2
+            ApplicationName = Resources.GoogleCalendarService_ApplicationName
         });
 
         //Get all necessary calendars in Google Calendar 
@@ -178,7 +176,7 @@ public class GoogleCalendarService
             Summary = source.Summary,
             Id = source.Id,
             Description = source.Description,
-            BackgroundColor = new SelectionMediaBrush(ToMediaColor(ColorHelper.ToArgb(source.BackgroundColor))),
+            BackgroundColor = new MediaBrush(ToMediaColor(ColorHelper.ToArgb(source.BackgroundColor))),
         };
     }
 

@@ -7,7 +7,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Properties
         public const string GoogleCalendarService_clientSecret = "YOUR_CLIENT_SECRET";
 
         public const string GoogleCalendarService_ApplicationName = "GoogleCalendarTimeline";
-        public const string GoogleCalendarService_ApplicationName_2 = "GoogleCalendarTimeline";
         public const string GoogleCalendarService_InvalidGoogleApiToken_error = "The Google API token is invalid.";
     }
 }
