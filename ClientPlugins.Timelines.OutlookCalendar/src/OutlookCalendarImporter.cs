@@ -87,12 +87,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 				// category groups, and lookups then fall back to the calendar's default group.
 				try
 				{
-					var enumerator = (System.Collections.IEnumerable)Invoke(
+					var outlookCategories = (System.Collections.IEnumerable)Invoke(
 						outlookNameSpace,
 						"Categories",
 						BindingFlags.GetProperty
 					);
-					foreach (var category in enumerator)
+					foreach (var category in outlookCategories)
 					{
 						var group = getNewGroup();
 
@@ -114,9 +114,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 						outlookGroups.Add(group);
 					}
 
-					// Release happens only on success; on a COMException the enumerator is not
+					// Release happens only on success; on a COMException the collection is not
 					// released.
-					Marshal.ReleaseComObject(enumerator);
+					Marshal.ReleaseComObject(outlookCategories);
 				}
 				catch (COMException)
 				{
@@ -127,7 +127,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 				// Restrict filter for items that overlap the range: start on or before "to" and
 				// end on or after "from". The dates are formatted by the current culture's
 				// DateTime.ToString.
-				var source = @"
+				var filter = @"
 ( 
    [Start] <= #" + to + @"# And 
    [End] >= #" + from + @"# 
@@ -178,7 +178,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					// recurring occurrences are not expanded.
 					Invoke(appointmentItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
 					Invoke(appointmentItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
-					var appointmentItem = Invoke(appointmentItems, "Find", BindingFlags.InvokeMethod, source);
+					var appointmentItem = Invoke(appointmentItems, "Find", BindingFlags.InvokeMethod, filter);
 					// Subject groups are keyed case-insensitively through ToLower, so "Standup"
 					// and "standup" share the group created by the first one seen; this map is
 					// reset per calendar.

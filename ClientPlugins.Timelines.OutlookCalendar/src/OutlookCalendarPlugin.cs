@@ -17,7 +17,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     [Plugin]
     public class OutlookCalendarPlugin
     {
-        private const string cp = "ManicTime.Plugin.OutlookCalendar.Name";
+        private const string nameKey = "ManicTime.Plugin.OutlookCalendar.Name";
         /// <summary>
         /// The source type and timeline type share the same string; code matching either name sees
         /// this one value.
@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             var tl = new TimelineType(
                 timelineTypeSpec: pluginContext.Spec,
                 typeName: TimelineTypeName,
-                getGenericDisplayName: () => translator.GetTranslation(cp)
+                getGenericDisplayName: () => translator.GetTranslation(nameKey)
             ).WithAllowMultipleInstances(true);
 
             timelineTypeRegistry.RegisterTimeline(tl);
@@ -53,7 +53,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
             sourceTypeRegistry.RegisterSourceType(new SourceType(
                 typeName: SourceTypeName,
-                getGenericName: () => translator.GetTranslation(cp),
+                getGenericName: () => translator.GetTranslation(nameKey),
                 sortOrder: 8)
                 .WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
 

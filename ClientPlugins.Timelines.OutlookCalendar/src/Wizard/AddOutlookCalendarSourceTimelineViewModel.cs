@@ -192,7 +192,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				OutlookCalendarImporter.GetEvents(outlookCalendars, UseCategories, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
 					Clock.Now().Date,
 					(Clock.Now().AddDays(1)).Date,
-					(TimeSpan)DayStartShiftAppSettingsExtensions.GetDayStartShift(_globalAppSettings.GetSnapshot(null, false)));
+					DayStartShiftAppSettingsExtensions.GetDayStartShift(_globalAppSettings.GetSnapshot(null, false)));
 
 				// A new timeline is only added once the test import has succeeded. An edited
 				// timeline is changed in place, so its fields are already overwritten even if the

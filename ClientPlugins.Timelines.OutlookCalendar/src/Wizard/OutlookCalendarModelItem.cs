@@ -28,9 +28,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             get => outlookCalendarFolder;
             set
             {
-                // The cast to object makes this a reference comparison, so an equal but distinct
-                // folder still raises the change.
-                if ((object)outlookCalendarFolder == value)
+                if (outlookCalendarFolder == value)
                 {
                     return;
                 }
