@@ -51,7 +51,7 @@ public class GoogleCalendarTests : IDisposable
     /// <summary>A timeline as the wizard creates it, showing the calendars.</summary>
     private GoogleCalendarTimeline Timeline(params string[] calendars)
     {
-        var timeline = (GoogleCalendarTimeline)_host.Services.GetRequiredService<ITimelineFactory>().Create(GoogleTimelineSourceType.Prefix, string.Empty);
+        var timeline = (GoogleCalendarTimeline)_host.Services.GetRequiredService<ITimelineFactory>().Create(GoogleCalendarPlugin.TimelineTypeName, string.Empty);
         timeline.TimelineKey = "key";
         timeline.CalendarsToShow = calendars;
         return timeline;

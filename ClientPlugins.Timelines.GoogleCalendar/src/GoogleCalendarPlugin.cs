@@ -54,7 +54,7 @@ public class GoogleCalendarPlugin
 
 		timelineTypeRegistry.RegisterTimeline(timelineType);
 
-		// The wizard creates its timelines through this factory, under GoogleTimelineSourceType.Prefix.
+		// The wizard creates its timelines through this factory, under TimelineTypeName.
 		timelineTypeRegistry.RegisterTimelineFactory(
 			typeName: TimelineTypeName,
 			timelineFactory: () => new GoogleCalendarTimeline(timelineType, SourceTypeName, TimelineTypeName, timeline => timeline.TimelineType.GetDefaultDisplayName()));

@@ -265,9 +265,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 {
                     return false;
                 }
-                timeline = timelineFactory.Create(GoogleTimelineSourceType.Prefix, string.Empty) as GoogleCalendarTimeline;
+                timeline = timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, string.Empty) as GoogleCalendarTimeline;
                 timeline.TimelineKey = user;
-                timeline.SourceTypeName = GoogleTimelineSourceType.Prefix;
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.SourceAddress = string.Empty;
             }
             else
