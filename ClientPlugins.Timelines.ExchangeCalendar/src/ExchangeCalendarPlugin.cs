@@ -26,13 +26,13 @@ public class ExchangeCalendarPlugin
         ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
     {
         // Multiple instances are allowed, so several calendar timelines can exist side by side.
-        var tl = new TimelineType(
+        var timelineType = new TimelineType(
             timelineTypeSpec: pluginContext.Spec,
             typeName: ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
             getGenericDisplayName: () => translator.GetTranslation(nameKey)
         ).WithAllowMultipleInstances(true);
 
-        timelineTypeRegistry.RegisterTimeline(tl);
+        timelineTypeRegistry.RegisterTimeline(timelineType);
 
         // Every new timeline of this type is created as an ExchangeCalendarTimeline, so its typed
         // properties are available to the importer.
@@ -40,7 +40,7 @@ public class ExchangeCalendarPlugin
             typeName: ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
             timelineFactory: () =>
             {
-                return new ExchangeCalendarTimeline(tl, ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, timeline => timeline.TimelineType.GetDefaultDisplayName());
+                return new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, timeline => timeline.TimelineType.GetDefaultDisplayName());
             }
         );
 

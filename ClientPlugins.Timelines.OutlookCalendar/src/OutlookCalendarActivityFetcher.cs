@@ -16,13 +16,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     /// </summary>
     public class OutlookCalendarActivityFetcher : IActivityFetcher
     {
-        private readonly ITimelineEntityFactory _activityEntityFactory;
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public OutlookCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
             GlobalAppSettings globalAppSettings)
         {
-            _activityEntityFactory = timelineEntityFactory;
+            _timelineEntityFactory = timelineEntityFactory;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -37,8 +37,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var outlookCalendarTimeline = (OutlookCalendarTimeline) timeline;
                 var activities = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
                     outlookCalendarTimeline.UseCategories,
-                    () => _activityEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(outlookCalendarTimeline),
-                    () => _activityEntityFactory.Create<Activity>(outlookCalendarTimeline),
+                    () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(outlookCalendarTimeline),
+                    () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                     day.AsStartDateTime(startDayStartShift),
                     (day + 1).AsStartDateTime(startDayStartShift), startDayStartShift);
 

@@ -21,13 +21,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     /// </summary>
     public class OutlookCalendarDayViewLoader : IDayViewLoader
     {
-        private readonly ITimelineEntityFactory _activityEntityFactory;
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public OutlookCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
             GlobalAppSettings globalAppSettings)
         {
-            _activityEntityFactory = timelineEntityFactory;
+            _timelineEntityFactory = timelineEntityFactory;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -51,8 +51,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             // the timestamp values in the dictionary are not read.
                             var result = new DayViewLoadResult(OutlookCalendarImporter.GetEvents(
                                 outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories,
-                                () => _activityEntityFactory.Create<Group>(outlookCalendarTimeline),
-                                () => _activityEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime,
+                                () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
+                                () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime,
                                 toLocalTime, _globalAppSettings.GetSnapshot().GetDayStartShift()),
                                 new Folder[0], null);
                             // One callback per timeline, so the caller can receive several partial

@@ -34,17 +34,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             Func<AddOutlookCalendarSourceTimelineViewModel?> createAddOutlookCalendarSourceTimelineViewModel,
             OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
         {
-            var tl = new TimelineType(
+            var timelineType = new TimelineType(
                 timelineTypeSpec: pluginContext.Spec,
                 typeName: TimelineTypeName,
                 getGenericDisplayName: () => translator.GetTranslation(nameKey)
             ).WithAllowMultipleInstances(true);
 
-            timelineTypeRegistry.RegisterTimeline(tl);
+            timelineTypeRegistry.RegisterTimeline(timelineType);
 
             timelineTypeRegistry.RegisterTimelineFactory(
                 typeName: TimelineTypeName,
-                timelineFactory: () => new OutlookCalendarTimeline(tl, SourceTypeName, TimelineTypeName,
+                timelineFactory: () => new OutlookCalendarTimeline(timelineType, SourceTypeName, TimelineTypeName,
                     timeline => timeline.TimelineType.GetDefaultDisplayName()));
 
             timelineTypeRegistry.RegisterTimelineEntityFactory(
